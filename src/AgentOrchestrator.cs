@@ -1,0 +1,41 @@
+using System;
+using System.Threading.Tasks;
+
+/// <summary>
+/// Polls for directory configuration every 30 seconds and forwards each health result, separately
+/// from the check-in loop in Program.
+/// </summary>
+public class AgentOrchestrator
+{
+    private readonly ConfigService _configService;
+    private readonly ApiClient _apiClient;
+    private readonly ADHealthChecker _collector;
+    public AgentOrchestrator()
+    {
+        _configService = new ConfigService();
+        _apiClient = new ApiClient();
+        _collector = new ADHealthChecker();
+    }
+
+    public async Task Run(string machine_guid)
+    {
+        // Runs until the process ends; an exception from config, collection or send ends the loop,
+        // with nothing here catching it.
+        while (true)
+        {
+            var config = await _configService.GetADConfigAsync(machine_guid);
+
+            if (config != null)
+            {
+                // 🔥 Collect AD health
+                var adResult = await _collector.RunAsync(config);
+
+                // 🔥 Send to backend
+                await _apiClient.SendADResultAsync(machine_guid, adResult);
+            }
+
+            // ⏱ Polling interval
+            await Task.Delay(30000);
+        }
+    }
+}
