@@ -18,8 +18,6 @@ class Program
         // Background loops are fire-and-forget, so their exceptions are never observed here.
         _ = Task.Run(NetworkMonitor.Monitor);
         _ = Task.Run(ApplicationMonitor.Monitor);
-        // Starts NetworkMonitor.Monitor a second time, so two of these loops run side by side.
-        _ = Task.Run(NetworkMonitor.Monitor);
         _ = Task.Run(SecurityMonitor.Monitor);
 
         var orchestrator = new AgentOrchestrator();
