@@ -19,19 +19,25 @@ public class AgentOrchestrator
 
     public async Task Run(string machine_guid)
     {
-        // Runs until the process ends; an exception from config, collection or send ends the loop,
-        // with nothing here catching it.
+        // Runs until the process ends; a failed cycle is logged, then the delay.
         while (true)
         {
-            var config = await _configService.GetADConfigAsync(machine_guid);
-
-            if (config != null)
+            try
             {
-                // 🔥 Collect AD health
-                var adResult = await _collector.RunAsync(config);
+                var config = await _configService.GetADConfigAsync(machine_guid);
 
-                // 🔥 Send to backend
-                await _apiClient.SendADResultAsync(machine_guid, adResult);
+                if (config != null)
+                {
+                    // 🔥 Collect AD health
+                    var adResult = await _collector.RunAsync(config);
+
+                    // 🔥 Send to backend
+                    await _apiClient.SendADResultAsync(machine_guid, adResult);
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("AD orchestrator error: " + ex.Message);
             }
 
             // ⏱ Polling interval

@@ -23,7 +23,7 @@ public static class CheckinClient
         response.EnsureSuccessStatusCode();
     }
 
-    // A monitor's cycle, forever: a failure is logged, then the delay, as in SecurityMonitor.
+    // A monitor's cycle, forever: a failure is logged, then the delay.
     public static async Task Every(TimeSpan interval, string monitor, Func<Task> cycle)
     {
         while (true)

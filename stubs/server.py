@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 """Stand-in for the agent's server: server.py PORT. Appends each POST as a line {path, machine_guid, body}
-to received.jsonl here; answers GET /api/ad-config/{guid} with that guid's entry of ad-config.json here."""
+to received.jsonl; answers GET /api/ad-config/{guid} with that guid's entry of ad-config.json."""
 import json
 import os
 import sys

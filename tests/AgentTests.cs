@@ -116,8 +116,12 @@ public class AgentTests : IClassFixture<AgentTests.RunningAgent>
     }
 
     [Fact]
-    public void NetworkMonitorPostsAnOpenConnectionWithItsProcess() =>
-        agent.WaitFor("api/network-events", $"\"pid\":{Process.GetCurrentProcess().Id},\"process_name\":\"mono-sgen\",\"remote_ip\":\"::1\"");
+    public void NetworkMonitorPostsAnOpenConnectionOnceWithItsProcess()
+    {
+        var connection = $"\"pid\":{Process.GetCurrentProcess().Id},\"process_name\":\"mono-sgen\",\"remote_ip\":\"::1\"";
+        agent.WaitFor("api/network-events", connection);
+        Assert.Single(File.ReadAllLines(agent.Folder + "/received.jsonl"), line => line.Contains(connection));
+    }
 
     [Fact]
     public void ApplicationMonitorPostsNamedApplicationsOnly() =>
